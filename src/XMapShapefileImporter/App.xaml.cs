@@ -1,0 +1,13 @@
+using System.Windows;
+
+namespace PRIVOVIO.DeLorme_MassImport
+{
+    public class App : Application
+    {
+        public App()
+            : base()
+        {
+            
+        }
+    }
+}
