@@ -389,7 +389,7 @@ namespace PRIVOVIO.DeLorme_MassImport
                 {
                     this.UpdateImportProgress(Environment.NewLine + "Finished.", 1, "Import Complete");
                 }));
-            if (e.Status == ThreadImportFiles.FinishReason.YesFinished)
+            if (e.Status == ThreadImportFiles.WorkCompletedEventArgs.WorkStatusEnum.OK)
             {
                 //import finished
                 this.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal, new Action(
