@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows;
 
 namespace PRIVOVIO.DeLorme_MassImport
@@ -133,8 +134,10 @@ namespace PRIVOVIO.DeLorme_MassImport
                         importTool.StartInfo.Arguments = Args;
 
                         importTool.Start();
-                        string errorStr = importTool.StandardError.ReadToEnd();
+                        //read both pipes at once, so a full one can't block the tool
+                        Task<string> errorRead = importTool.StandardError.ReadToEndAsync();
                         string outputStr = importTool.StandardOutput.ReadToEnd();
+                        string errorStr = errorRead.Result;
                         importTool.WaitForExit();
 
                         string outMessage = "";
@@ -147,6 +150,7 @@ namespace PRIVOVIO.DeLorme_MassImport
                             if (!string.IsNullOrWhiteSpace(line.Trim())) { outMessage += ">" + line.Trim() + Environment.NewLine; }
                         }
                         outMessage += ">>Process finished. Exit: " + importTool.ExitCode.ToString() + ", ProcessorTime: " + importTool.TotalProcessorTime.ToString() + Environment.NewLine + Environment.NewLine;
+                        importTool.Dispose();
 
                         WorkProgress(this, new WorkProgressEventArgs((double)fileIndex / (double)_Files.Count, outMessage, progText));
                         WorkProgress(this, new WorkProgressEventArgs((double)fileIndex / (double)_Files.Count, null, progText));

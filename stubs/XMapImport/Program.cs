@@ -1,6 +1,7 @@
 // Stand-in for XMapImport.exe, the command-line importer of DeLorme XMap, a host
 // program that can't be had here. It reads the options that ThreadImportFiles
-// passes and prints what it was asked to import; it writes to no database.
+// passes and prints what it was asked to import, a line for each record of the
+// shapefile; it writes to no database.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -37,6 +38,13 @@ namespace XMapImport
             Console.WriteLine((createLayer ? "Created layer: " : "Appended to layer: ") + layer);
             Console.WriteLine("Server: " + Option(options, "target-server") + ", database: " + Option(options, "target-db"));
             if (options.TryGetValue("target-login", out login)) { Console.WriteLine("Login: " + login + ", password: " + Option(options, "target-passwd")); }
+
+            // after the 100-byte file header, each record: its number and content length in 16-bit words, both big-endian
+            byte[] shp = File.ReadAllBytes(sourceFile);
+            for (int at = 100; at + 8 <= shp.Length; at += 8 + 2 * BigEndian(shp, at + 4))
+            {
+                Console.WriteLine("Imported record " + BigEndian(shp, at));
+            }
             return 0;
         }
 
@@ -44,6 +52,11 @@ namespace XMapImport
         {
             string value;
             return options.TryGetValue(name, out value) ? value : "";
+        }
+
+        static int BigEndian(byte[] bytes, int at)
+        {
+            return bytes[at] << 24 | bytes[at + 1] << 16 | bytes[at + 2] << 8 | bytes[at + 3];
         }
     }
 }

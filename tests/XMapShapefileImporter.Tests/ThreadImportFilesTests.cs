@@ -53,8 +53,9 @@ namespace XMapShapefileImporter.Tests
             if (onProgress != null) { import.WorkProgress += onProgress; }
             import.WorkCompleted += (sender, e) => _status = e.Status;
             Thread thread = new Thread(import.Start);
+            thread.IsBackground = true;
             thread.Start();
-            thread.Join();
+            Assert.True(thread.Join(TimeSpan.FromMinutes(1)), "The import hangs.");
             return log.ToString();
         }
 
@@ -124,6 +125,26 @@ namespace XMapShapefileImporter.Tests
             string log = Import(Settings(), new List<DifferentLayerName> { Layer("roads", layer) }, new List<string> { Shapefile("roads") });
 
             Assert.Contains(">Created layer: " + layer + Environment.NewLine, log);
+        }
+
+        [Fact]
+        public void ImportReadsAToolsOutputLargerThanThePipeHolds()
+        {
+            // 5000 records with no shape: the tool prints a line for each
+            byte[] shp = new byte[100 + 12 * 5000];
+            for (int record = 1; record <= 5000; record++)
+            {
+                int at = 100 + 12 * (record - 1);
+                shp[at + 2] = (byte)(record >> 8);
+                shp[at + 3] = (byte)record;
+                shp[at + 7] = 2;
+            }
+            string roads = Shapefile("roads");
+            File.WriteAllBytes(roads, shp);
+
+            string log = Import(Settings(), new List<DifferentLayerName> { Layer("roads", "Roads") }, new List<string> { roads });
+
+            Assert.Contains(">Imported record 5000" + Environment.NewLine + ">>Process finished. Exit: 0,", log);
         }
 
         [Fact]
