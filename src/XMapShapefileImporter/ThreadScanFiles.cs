@@ -60,7 +60,7 @@ namespace PRIVOVIO.DeLorme_MassImport
             WorkProgress(this, new WorkProgressEventArgs(0d, "Searching for SHP files..."));
 
             //get all files in directory as list!
-            List<string> filesNames = Directory.GetFiles(_scanDir, "*.shp", SearchOption.AllDirectories).ToList();
+            List<string> filesNames = GetShapeFiles(_scanDir).ToList();
 
             //process found files...
             double index = 0;
@@ -78,6 +78,19 @@ namespace PRIVOVIO.DeLorme_MassImport
 
             //report all done!
             WorkCompleted(this, new WorkCompletedEventArgs(_foundFiles, _uniqueFiles));
+        }
+
+        //the SHP files in a directory and its subdirectories, skipping those we may not read
+        private static IEnumerable<string> GetShapeFiles(string Dir)
+        {
+            try
+            {
+                return Directory.GetFiles(Dir, "*.shp").Concat(Directory.GetDirectories(Dir).SelectMany(GetShapeFiles));
+            }
+            catch (UnauthorizedAccessException)
+            {
+                return Enumerable.Empty<string>();
+            }
         }
 
     }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using PRIVOVIO.DeLorme_MassImport;
 using Xunit;
 
@@ -15,6 +16,9 @@ namespace XMapShapefileImporter.Tests
         {
             Directory.Delete(_dir, true);
         }
+
+        [DllImport("libc")] private static extern uint setfsuid(uint fsuid);
+        [DllImport("libc")] private static extern int chmod(string path, int mode);
 
         private string CreateFile(string relativePath)
         {
@@ -64,6 +68,22 @@ namespace XMapShapefileImporter.Tests
 
             Assert.Empty(completed.FoundFiles);
             Assert.Empty(completed.UniqueFiles);
+        }
+
+        [Fact]
+        public void ScanSkipsASubfolderItMayNotReadAndFindsTheRest()
+        {
+            string roads = CreateFile("Roads.shp");
+            string denied = Path.GetDirectoryName(CreateFile(Path.Combine("denied", "Rivers.shp")));
+            chmod(denied, 0);
+            // Run as root, the scan would read the folder all the same: on this thread only, it runs as "nobody".
+            uint fsuid = setfsuid(65534);
+            ThreadScanFiles.WorkCompletedEventArgs completed;
+            try { completed = Scan(new List<ThreadScanFiles.WorkProgressEventArgs>()); }
+            finally { setfsuid(fsuid); chmod(denied, 448); }
+
+            Assert.Equal(new[] { roads }, completed.FoundFiles);
+            Assert.Equal(new[] { "roads" }, completed.UniqueFiles.Keys);
         }
     }
 }
