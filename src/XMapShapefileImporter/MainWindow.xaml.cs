@@ -230,20 +230,24 @@ namespace PRIVOVIO.DeLorme_MassImport
                         connectionString.Password = this.txbSQLUserPass.Text;
                     }
 
-                    SqlConnection cn = new SqlConnection(connectionString.ConnectionString);
-                    cn.Open();
-
-                    SqlCommand cmd = new SqlCommand();
-                    cmd.Connection = cn;
-                    cmd.CommandType = CommandType.StoredProcedure;
-                    cmd.CommandText = "sp_databases";
-                    SqlDataReader rdr = cmd.ExecuteReader();
-                    while (rdr.Read())
+                    using (SqlConnection cn = new SqlConnection(connectionString.ConnectionString))
                     {
-                        var v = rdr.GetString(0);
-                        if (v.ToLowerInvariant() != "master" && v.ToLowerInvariant() != "model")
+                        cn.Open();
+
+                        SqlCommand cmd = new SqlCommand();
+                        cmd.Connection = cn;
+                        cmd.CommandType = CommandType.StoredProcedure;
+                        cmd.CommandText = "sp_databases";
+                        using (SqlDataReader rdr = cmd.ExecuteReader())
                         {
-                            this.cmbDatabaseTable.Items.Add(v);
+                            while (rdr.Read())
+                            {
+                                var v = rdr.GetString(0);
+                                if (v.ToLowerInvariant() != "master" && v.ToLowerInvariant() != "model")
+                                {
+                                    this.cmbDatabaseTable.Items.Add(v);
+                                }
+                            }
                         }
                     }
                 }
