@@ -238,15 +238,13 @@ namespace PRIVOVIO.DeLorme_MassImport
                         cmd.Connection = cn;
                         cmd.CommandType = CommandType.StoredProcedure;
                         cmd.CommandText = "sp_databases";
-                        using (SqlDataReader rdr = cmd.ExecuteReader())
+                        SqlDataReader rdr = cmd.ExecuteReader();
+                        while (rdr.Read())
                         {
-                            while (rdr.Read())
+                            var v = rdr.GetString(0);
+                            if (v.ToLowerInvariant() != "master" && v.ToLowerInvariant() != "model")
                             {
-                                var v = rdr.GetString(0);
-                                if (v.ToLowerInvariant() != "master" && v.ToLowerInvariant() != "model")
-                                {
-                                    this.cmbDatabaseTable.Items.Add(v);
-                                }
+                                this.cmbDatabaseTable.Items.Add(v);
                             }
                         }
                     }
