@@ -324,7 +324,7 @@ namespace PRIVOVIO.DeLorme_MassImport
                 ThreadImportFiles.WorkSettings ws = new ThreadImportFiles.WorkSettings();
                 ws.DatabaseName = this.cmbDatabaseTable.Text.Trim();
                 ws.FirstLayerAlreadyExist = this.rdoFirstLayerExistYes.IsChecked.Value;
-                ws.ImoprtToolDir = this.txtInstallDir.Text.Trim();
+                ws.ImportToolDir = this.txtInstallDir.Text.Trim();
                 ws.UseOneLayer = this.rdoImportIntoSingle.IsChecked.Value;
                 if (ws.UseOneLayer)
                 {

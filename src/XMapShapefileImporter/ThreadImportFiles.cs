@@ -103,7 +103,7 @@ namespace PRIVOVIO.DeLorme_MassImport
                         importTool.StartInfo.RedirectStandardError = true;
                         importTool.StartInfo.CreateNoWindow = true;
                         importTool.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
-                        importTool.StartInfo.FileName = _Settings.ImoprtToolDir + "\\XMapImport.exe";
+                        importTool.StartInfo.FileName = _Settings.ImportToolDir + "\\XMapImport.exe";
                         
                         //build the args string!
                         string Args = "--target-server=" + QuoteArg(_Settings.ServerInstance);
@@ -239,7 +239,7 @@ namespace PRIVOVIO.DeLorme_MassImport
             //using one or multiple layers
             public bool FirstLayerAlreadyExist { get; set; }
 
-            public string ImoprtToolDir { get; set; }
+            public string ImportToolDir { get; set; }
             public string DatabaseName {get; set;}
             public bool UseOneLayer { get; set; }
             public string LayerName { get; set; }

@@ -40,7 +40,7 @@ namespace XMapShapefileImporter.Tests
                 ServerInstance = "MAPS\\SQLEXPRESS",
                 DatabaseName = "XMapData",
                 UseWindowsAuth = true,
-                ImoprtToolDir = AppDomain.CurrentDomain.BaseDirectory
+                ImportToolDir = AppDomain.CurrentDomain.BaseDirectory
             };
         }
 
