@@ -34,7 +34,7 @@ namespace PRIVOVIO.DeLorme_MassImport
         {
             InitializeComponent();
 
-            this.btnImport.Tag = (bool)false;
+            this.btnImport.Tag = false;
 
             if (!string.IsNullOrWhiteSpace(Properties.Settings.Default.LastSHPDirectory)) this.txtSHPDir.Text = Properties.Settings.Default.LastSHPDirectory;
             if (!string.IsNullOrWhiteSpace(Properties.Settings.Default.LastXMAPDirectory)) this.txtInstallDir.Text = Properties.Settings.Default.LastXMAPDirectory;
@@ -311,7 +311,7 @@ namespace PRIVOVIO.DeLorme_MassImport
             {
                 ThreadImportFiles.NeedToCancel = true;
                 this.btnImport.IsEnabled = false;
-                this.btnImport.Tag = (bool)false;
+                this.btnImport.Tag = false;
                 this.btnImport.Content = "Start Import";
             }
             else
@@ -345,7 +345,7 @@ namespace PRIVOVIO.DeLorme_MassImport
                 importThread.Priority = ThreadPriority.Normal;
                 importThread.Start();
 
-                this.btnImport.Tag = (bool)true;
+                this.btnImport.Tag = true;
                 this.btnImport.Content = "Cancel";
 
                 #endregion
